@@ -213,9 +213,8 @@ public partial class MainWindow
 
     private static IEnumerable<DependencyObject> Descendants(DependencyObject root)
     {
-        for (var index = 0; index < global::System.Windows.Media.VisualTreeHelper.GetChildrenCount(root); index++)
+        foreach (var child in LogicalTreeHelper.GetChildren(root).OfType<DependencyObject>())
         {
-            var child = global::System.Windows.Media.VisualTreeHelper.GetChild(root, index);
             yield return child;
             foreach (var nested in Descendants(child))
             {
