@@ -405,7 +405,9 @@ public partial class MainWindow
                 throw new ArgumentException("The path must identify an installation folder.");
             }
 
+            var replaceDatabase = ReplaceDatabase.IsChecked;
             InstallationPath.Text = fullPath;
+            ReplaceDatabase.IsChecked = existingInstallation && replaceDatabase == true;
             return true;
         }
         catch (Exception exception) when (exception is ArgumentException or NotSupportedException or PathTooLongException)
