@@ -17,7 +17,7 @@ public partial class MainWindow
 {
     private const string ProductRegistryKey = @"SOFTWARE\NorriRel";
     private const string EngineResourceName = "NorriRel.Engine.exe";
-    private static readonly string DefaultInstallationDirectory = global::System.IO.Path.Combine(global::System.IO.Path.GetPathRoot(global::System.Environment.GetFolderPath(global::System.Environment.SpecialFolder.Windows)) ?? @"C:\", "NorriRel");
+    private static readonly string DefaultInstallationDirectory = Path.Combine(Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows)) ?? @"C:\", "NorriRel");
     private enum UserInterfaceLanguage { English, Portuguese }
     private UserInterfaceLanguage selectedUserInterfaceLanguage;
     private bool PortugueseLanguageSelected => selectedUserInterfaceLanguage == UserInterfaceLanguage.Portuguese;
@@ -26,7 +26,7 @@ public partial class MainWindow
 
     public MainWindow()
     {
-        selectedUserInterfaceLanguage = (UserInterfaceLanguage)(InstallerLanguage.ResolveInitialLanguage(global::System.Globalization.CultureInfo.CurrentUICulture.Name) == "pt-BR" ? 1 : 0);
+        selectedUserInterfaceLanguage = (UserInterfaceLanguage)(InstallerLanguage.ResolveInitialLanguage(System.Globalization.CultureInfo.CurrentUICulture.Name) == "pt-BR" ? 1 : 0);
         InitializeComponent();
         VersionLabel.Text = $"Version {GetProductVersion()} • Windows x64";
         InstallationPath.Text = FindRememberedInstallationDirectory() ?? DefaultInstallationDirectory;
@@ -376,8 +376,8 @@ public partial class MainWindow
 
     private static bool HasRetainedState(string installationDirectory)
     {
-        return File.Exists(global::System.IO.Path.Combine(installationDirectory, "state", "config", "runtime.json")) ||
-            File.Exists(global::System.IO.Path.Combine(installationDirectory, "state", "db", "data", "PG_VERSION"));
+        return File.Exists(Path.Combine(installationDirectory, "state", "config", "runtime.json")) ||
+            File.Exists(Path.Combine(installationDirectory, "state", "db", "data", "PG_VERSION"));
     }
 
     private bool ValidateInstallationChoice()
@@ -391,15 +391,15 @@ public partial class MainWindow
 
         try
         {
-            if (!global::System.IO.Path.IsPathFullyQualified(selectedPath) ||
+            if (!Path.IsPathFullyQualified(selectedPath) ||
                 !Regex.IsMatch(selectedPath, @"^[A-Za-z]:[\\/]", RegexOptions.CultureInvariant) ||
                 selectedPath.Contains('"'))
             {
                 throw new ArgumentException("The path must start with a local drive letter.");
             }
 
-            var fullPath = global::System.IO.Path.GetFullPath(selectedPath).TrimEnd('\\', '/');
-            var root = global::System.IO.Path.GetPathRoot(fullPath)?.TrimEnd('\\', '/');
+            var fullPath = Path.GetFullPath(selectedPath).TrimEnd('\\', '/');
+            var root = Path.GetPathRoot(fullPath)?.TrimEnd('\\', '/');
             if (string.Equals(fullPath, root, StringComparison.OrdinalIgnoreCase) || File.Exists(fullPath))
             {
                 throw new ArgumentException("The path must identify an installation folder.");
@@ -426,8 +426,8 @@ public partial class MainWindow
     private async Task RunInstallerAsync()
     {
         ShowProgressPage();
-        var temporaryDirectory = global::System.IO.Path.Combine(global::System.IO.Path.GetTempPath(), "NorriRel", Guid.NewGuid().ToString("N"));
-        var enginePath = global::System.IO.Path.Combine(temporaryDirectory, "peltevo-community-engine.exe");
+        var temporaryDirectory = Path.Combine(Path.GetTempPath(), "NorriRel", Guid.NewGuid().ToString("N"));
+        var enginePath = Path.Combine(temporaryDirectory, "peltevo-community-engine.exe");
         currentInstallerLogPath = null;
 
         try
@@ -526,7 +526,7 @@ public partial class MainWindow
 
     private RegistrationData BuildRegistrationData()
     {
-        var selectedUsageType = (ContactUsageType.SelectedItem as global::System.Windows.Controls.ComboBoxItem)?.Tag?.ToString() ?? "business";
+        var selectedUsageType = (ContactUsageType.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag?.ToString() ?? "business";
         var version = GetProductVersion();
         return new RegistrationData(
             ContactFirstName.Text.Trim(),
@@ -664,12 +664,12 @@ public partial class MainWindow
 
     private static string CreateInstallerLogPath()
     {
-        var directory = global::System.IO.Path.Combine(
-            global::System.Environment.GetFolderPath(global::System.Environment.SpecialFolder.LocalApplicationData),
+        var directory = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "NorriRel",
             "logs");
         Directory.CreateDirectory(directory);
-        return global::System.IO.Path.Combine(directory, $"installer-{DateTime.Now:yyyyMMdd-HHmmss}-{Guid.NewGuid():N}.log");
+        return Path.Combine(directory, $"installer-{DateTime.Now:yyyyMMdd-HHmmss}-{Guid.NewGuid():N}.log");
     }
 
     private static void AppendInstallerLog(string? installerLogPath, string message)
@@ -679,7 +679,7 @@ public partial class MainWindow
             return;
         }
 
-        Directory.CreateDirectory(global::System.IO.Path.GetDirectoryName(installerLogPath)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(installerLogPath)!);
         File.AppendAllText(
             installerLogPath,
             $"[{DateTimeOffset.Now:O}] {message}{Environment.NewLine}",
@@ -811,8 +811,8 @@ public partial class MainWindow
     private void LaunchInstalledLauncher()
     {
         var installDirectory = InstallationPath.Text.Trim();
-        var javaw = global::System.IO.Path.Combine(installDirectory, "runtime", "java", "bin", "javaw.exe");
-        var launcherJar = global::System.IO.Path.Combine(installDirectory, "launcher", "peltevo-community-launcher.jar");
+        var javaw = Path.Combine(installDirectory, "runtime", "java", "bin", "javaw.exe");
+        var launcherJar = Path.Combine(installDirectory, "launcher", "peltevo-community-launcher.jar");
         if (!File.Exists(javaw) || !File.Exists(launcherJar))
         {
             WpfMessageBox.Show("A instalação terminou, mas o launcher não foi encontrado. Abra novamente o atalho do PelteVo Community Edition.", "PelteVo Community Edition", MessageBoxButton.OK, MessageBoxImage.Warning);
