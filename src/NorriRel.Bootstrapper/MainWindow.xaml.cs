@@ -26,7 +26,9 @@ public partial class MainWindow
 
     public MainWindow()
     {
-        selectedUserInterfaceLanguage = (UserInterfaceLanguage)(InstallerLanguage.ResolveInitialLanguage(System.Globalization.CultureInfo.CurrentUICulture.Name) == "pt-BR" ? 1 : 0);
+        selectedUserInterfaceLanguage = InstallerLanguage.ResolveInitialLanguage(System.Globalization.CultureInfo.CurrentUICulture.Name) == "pt-BR"
+            ? UserInterfaceLanguage.Portuguese
+            : UserInterfaceLanguage.English;
         InitializeComponent();
         VersionLabel.Text = $"Version {GetProductVersion()} • Windows x64";
         InstallationPath.Text = FindRememberedInstallationDirectory() ?? DefaultInstallationDirectory;
